@@ -35,7 +35,6 @@ namespace AutoUpdate
         public AppUpdater()
         {
             //此类为了实现IDispose接口
-            handle = handle;
 
         }
         public void Dispose()
